@@ -59,9 +59,10 @@ namespace PRIDALIN.KeeperCare.UI.Windows.Service
             log.Debug(MethodBase.GetCurrentMethod().Name);
             if (listenerThread != null)
             {
-                // Abort ends the listener thread; only the thread is stopped here, the TCPServer
-                // object itself is not told to stop.
+                // Abort ends the listener thread, and the TCPServer closes its listening socket
+                // before Join returns, so a new listener can bind the port at once.
                 listenerThread.Abort();
+                listenerThread.Join();
             }
         }
 
@@ -128,8 +129,7 @@ namespace PRIDALIN.KeeperCare.UI.Windows.Service
                 int port;
                 string listenerPortString = attributeValueBus.GetAttributeValue(@"Listener Port");
                 // If the "Listener Port" value is missing or not an integer, no listener is
-                // started and nothing is logged beyond the debug line; the service still reports
-                // as running.
+                // started; the service still reports as running.
                 if (int.TryParse(listenerPortString, out port))
                 {
                     log.InfoFormat(@"Starting the listener on port {0}.", port);
@@ -140,6 +140,7 @@ namespace PRIDALIN.KeeperCare.UI.Windows.Service
                     listenerThread = new Thread(tcpListener.AsyncStart);
                     listenerThread.Start();
                 }
+                else { log.ErrorFormat(@"The ""Listener Port"" value '{0}' is not a port number; no listener is started.", listenerPortString); }
             }
             catch (Exception ex)
             {
@@ -206,8 +207,9 @@ namespace PRIDALIN.KeeperCare.UI.Windows.Service
                 {
                     // Send the message to the log that the Service crashed.
                     continueLoop = true;
-                    // Loops straight back to recreate the service with no delay between attempts.
+                    // Waits 60 seconds, as the installer's restart actions do, before recreating the service.
                     log.Error(@"***** SERVICE STOPPED ABNORMALLY *****", ex);
+                    Thread.Sleep(1000 * 60);
                 }
             }
         }

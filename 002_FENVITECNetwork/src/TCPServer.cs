@@ -110,7 +110,7 @@ namespace FENVITEC.Network
                     eventDone.WaitOne();
                 }
             }
-            catch (ThreadAbortException) { log.Info("Shutting down ..."); }
+            catch (ThreadAbortException) { log.Info("Shutting down ..."); listenerSocket.Close(); }
             catch (Exception e) { log.Error(e.ToString(), e); }
         }
 
