@@ -27,6 +27,7 @@ namespace PRIDALIN.KeeperCare.UI.Windows.Service
         public MachineService()
         {
             log.Debug(MethodBase.GetCurrentMethod().Name);
+            InitializeComponent();
 
             try
             {   // Create the DB stuff.

@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+
+namespace PRIDALIN.KeeperCare.Business
+{
+    public class MachineBus : BusBase
+    {
+        public string GetMachineIPAddress(int machineNo)
+        {
+            return GetValue(@"SELECT IPAddress FROM Machine WHERE MachineNo = @machineNo", "@machineNo", machineNo) as string;
+        }
+
+        public int GetMachinePort(int machineNo)
+        {
+            return Convert.ToInt32(GetValue(@"SELECT Port FROM Machine WHERE MachineNo = @machineNo", "@machineNo", machineNo));
+        }
+
+        public string GetConfiguration(int machineNo)
+        {
+            return GetValue(@"SELECT Configuration FROM Machine WHERE MachineNo = @machineNo", "@machineNo", machineNo) as string ?? string.Empty;
+        }
+
+        public string GetReadConfiguration(int machineNo)
+        {
+            return GetValue(@"SELECT ReadConfiguration FROM Machine WHERE MachineNo = @machineNo", "@machineNo", machineNo) as string ?? string.Empty;
+        }
+
+        /// <summary>
+        /// One "INV*{Bin}*{Quantity}" message per inventory row of the machine, in bin order.
+        /// </summary>
+        public List<string> GetInventoryMsgs(int machineNo)
+        {
+            List<string> msgs = new List<string>();
+            using (DbCommand command = CreateCommand(@"SELECT Bin, Quantity FROM Inventory WHERE MachineNo = @machineNo ORDER BY Bin", "@machineNo", machineNo))
+            using (DbDataReader reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    msgs.Add(string.Format("INV*{0}*{1}\r\n", reader["Bin"], reader["Quantity"]));
+                }
+            }
+            return msgs;
+        }
+    }
+}
