@@ -8,22 +8,27 @@ namespace PRIDALIN.KeeperCare.Business
     {
         public string GetMachineIPAddress(int machineNo)
         {
-            return GetValue(@"SELECT IPAddress FROM Machine WHERE MachineNo = @machineNo", "@machineNo", machineNo) as string;
+            return GetMachineValue("IPAddress", machineNo) as string;
         }
 
         public int GetMachinePort(int machineNo)
         {
-            return Convert.ToInt32(GetValue(@"SELECT Port FROM Machine WHERE MachineNo = @machineNo", "@machineNo", machineNo));
+            return Convert.ToInt32(GetMachineValue("Port", machineNo));
         }
 
         public string GetConfiguration(int machineNo)
         {
-            return GetValue(@"SELECT Configuration FROM Machine WHERE MachineNo = @machineNo", "@machineNo", machineNo) as string ?? string.Empty;
+            return GetMachineValue("Configuration", machineNo) as string ?? string.Empty;
         }
 
         public string GetReadConfiguration(int machineNo)
         {
-            return GetValue(@"SELECT ReadConfiguration FROM Machine WHERE MachineNo = @machineNo", "@machineNo", machineNo) as string ?? string.Empty;
+            return GetMachineValue("ReadConfiguration", machineNo) as string ?? string.Empty;
+        }
+
+        private object GetMachineValue(string column, int machineNo)
+        {
+            return GetValue(string.Format(@"SELECT {0} FROM Machine WHERE MachineNo = @machineNo", column), "@machineNo", machineNo);
         }
 
         /// <summary>
