@@ -3,7 +3,7 @@ using System.Data.Common;
 using System.IO;
 using Xunit;
 
-// TCPServer.eventDone is static, and the tests share the database and the ports.
+// The tests share the database and the ports.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PRIDALIN.KeeperCare.Tests

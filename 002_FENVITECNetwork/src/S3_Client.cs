@@ -55,7 +55,7 @@ namespace FENVITEC.Network
                         byte[] rxBuffer = new byte[rxBufferSize];
                         rxBuffer = Read('\n');
                         msg = System.Text.Encoding.Default.GetString(rxBuffer);
-                        msg = "Good";
+                        if ("200".Equals(msg.Split('*')[0])) { msg = "Good"; }
                     }
                 }
                 catch (Exception e)
@@ -90,7 +90,7 @@ namespace FENVITEC.Network
                         byte[] rxBuffer = new byte[rxBufferSize];
                         rxBuffer = Read('\n');
                         msg = System.Text.Encoding.Default.GetString(rxBuffer);
-                        msg = "Good";
+                        if ("200".Equals(msg.Split('*')[0])) { msg = "Good"; }
                     }
                 }
                 catch (Exception e)
@@ -131,7 +131,7 @@ namespace FENVITEC.Network
                             rxBuffer = Read('\n');
                             string sData = System.Text.Encoding.Default.GetString(rxBuffer);
                             string code = sData.Split('*')[0];
-                            if (!"200".Equals(code)) { log.InfoFormat("code = {0}; bin = {1}", code, s.Split('*')[1]); }
+                            if (!"200".Equals(code)) { log.InfoFormat("code = {0}; bin = {1}", code, s.Split('*')[1]); msg = sData; }
                         }
                     }
                 }

@@ -25,7 +25,8 @@ namespace FENVITEC.Network
 
                 InitClientSocket();
 
-                clientSocket.Connect(remoteIPAddressStr, remotePort);
+                try { clientSocket.Connect(remoteIPAddressStr, remotePort); }
+                catch (SocketException) { clientSocket.Close(); throw; }
                 isConnected = clientSocket.Connected;
             }
         }

@@ -92,12 +92,14 @@ namespace FENVITEC.Network
             byte[] rxBuffer = new byte[msgLength];
             int rxCount = 0;
             int bytesRead = 0;
+            int received;
             do
             {
-                rxCount = rxCount + clientSocket.Receive(rxBuffer, rxCount, rxBuffer.Length - rxCount, SocketFlags.None);
+                received = clientSocket.Receive(rxBuffer, rxCount, rxBuffer.Length - rxCount, SocketFlags.None);
+                rxCount = rxCount + received;
                 bytesRead++;
             }
-            while (rxCount > 0 && rxCount < msgLength);
+            while (received > 0 && rxCount < msgLength);
 
             if (rxCount > 0)
             {
@@ -120,12 +122,14 @@ namespace FENVITEC.Network
             byte[] rxBuffer = new byte[clientSocket.ReceiveBufferSize];
             int rxCount = 0;
             int bytesRead = 0;
+            int received;
             do
             {
-                rxCount = rxCount + clientSocket.Receive(rxBuffer, rxCount, rxBuffer.Length - rxCount, SocketFlags.None);
+                received = clientSocket.Receive(rxBuffer, rxCount, rxBuffer.Length - rxCount, SocketFlags.None);
+                rxCount = rxCount + received;
                 bytesRead++;
             }
-            while (rxCount > 0 && rxBuffer[rxCount - 1] != lastChar);
+            while (received > 0 && rxBuffer[rxCount - 1] != lastChar);
 
             if (rxCount > 0)
             {

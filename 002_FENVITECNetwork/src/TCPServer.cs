@@ -37,7 +37,7 @@ namespace FENVITEC.Network
 
         Hashtable clientCollection = Hashtable.Synchronized(new Hashtable());
 
-        public static ManualResetEvent eventDone = new ManualResetEvent(false);
+        public ManualResetEvent eventDone = new ManualResetEvent(false);
 
         public TCPServer() : base()
         {
@@ -71,7 +71,7 @@ namespace FENVITEC.Network
                 listenerSocket.Bind(new IPEndPoint(localIPAddress, localPort));
                 listenerSocket.Listen(0);  // limited to max pending connection
             }
-            catch (Exception e) { log.Error(e.ToString(), e); }            
+            catch (Exception e) { log.Error(e.ToString(), e); throw; }
         }
 
         public bool Open()
@@ -140,13 +140,13 @@ namespace FENVITEC.Network
         
         private void AcceptCallback(IAsyncResult ar)
         {
+            eventDone.Set();
             try
             {
                 Socket lSocket = (Socket)ar.AsyncState;
                 Socket cSocket = lSocket.EndAccept(ar);
 
                 log.InfoFormat("Accepted a connection from {0}", ((IPEndPoint)cSocket.RemoteEndPoint).ToString());
-                eventDone.Set();
 
                 StateObject state = null;
                 string remoteIP = ((IPEndPoint)cSocket.RemoteEndPoint).Address.ToString();
@@ -161,7 +161,7 @@ namespace FENVITEC.Network
                     state = new StateObject();
                     state.ClientSocket = cSocket;
                     state.s3 = new S3_Protocol(remoteIP);
-                    clientCollection.Add(remoteIP, state);
+                    clientCollection[remoteIP] = state;
                 }
 
                 cSocket.BeginReceive(state.Buffer, 0, StateObject.BufferSize, 0,
@@ -215,7 +215,7 @@ namespace FENVITEC.Network
                     state.s3.State = state.s3.Idle;
                 }
             }
-            catch (Exception e) { log.Error(e.ToString(), e); }
+            catch (Exception e) { log.Error(e.ToString(), e); ((StateObject)ar.AsyncState).ClientSocket.Close(); }
         }
 
         private void SendCallback(IAsyncResult ar)
