@@ -25,8 +25,7 @@ namespace FENVITEC.Network
             {
                 Write(string.Format("{0}\r\n", cmd));
 
-                byte[] rxBuffer = new byte[rxBufferSize];
-                rxBuffer = Read('\n');
+                byte[] rxBuffer = Read('\n');
                 msg = System.Text.Encoding.Default.GetString(rxBuffer);
             }
             else { log.Info("Connection not open."); }
@@ -52,8 +51,7 @@ namespace FENVITEC.Network
                     if (isConnected)
                     {
                         Write(configuration);
-                        byte[] rxBuffer = new byte[rxBufferSize];
-                        rxBuffer = Read('\n');
+                        byte[] rxBuffer = Read('\n');
                         msg = System.Text.Encoding.Default.GetString(rxBuffer);
                         if ("200".Equals(msg.Split('*')[0])) { msg = "Good"; }
                     }
@@ -87,8 +85,7 @@ namespace FENVITEC.Network
                     if (isConnected)
                     {
                         Write(msgs);
-                        byte[] rxBuffer = new byte[rxBufferSize];
-                        rxBuffer = Read('\n');
+                        byte[] rxBuffer = Read('\n');
                         msg = System.Text.Encoding.Default.GetString(rxBuffer);
                         if ("200".Equals(msg.Split('*')[0])) { msg = "Good"; }
                     }
@@ -127,8 +124,7 @@ namespace FENVITEC.Network
                         foreach (string s in msgs)
                         {
                             Write(s);
-                            byte[] rxBuffer = new byte[rxBufferSize];
-                            rxBuffer = Read('\n');
+                            byte[] rxBuffer = Read('\n');
                             string sData = System.Text.Encoding.Default.GetString(rxBuffer);
                             string code = sData.Split('*')[0];
                             if (!"200".Equals(code)) { log.InfoFormat("code = {0}; bin = {1}", code, s.Split('*')[1]); msg = sData; }

@@ -87,7 +87,7 @@ namespace FENVITEC.Network
                 remotePort = ((IPEndPoint)clientSocket.RemoteEndPoint).Port;
 
                 isConnected = true;
-                log.DebugFormat("Accepted a connection from {0}", ((IPEndPoint)clientSocket.RemoteEndPoint).ToString());
+                log.DebugFormat("Accepted a connection from {0}", clientSocket.RemoteEndPoint);
             }
             catch (Exception e) { isConnected = false;  log.Error(e.ToString(), e); }
 
@@ -120,9 +120,7 @@ namespace FENVITEC.Network
             {
                 log.Debug(MethodBase.GetCurrentMethod().Name);
 
-                byte[] txBuffer = state.s3.ProcessMessage(state.BufferList.ToArray());
-
-                return txBuffer;
+                return state.s3.ProcessMessage(state.BufferList.ToArray());
             }
             catch (Exception e) { log.Error(e.ToString(), e); return new byte[0]; }
         }
@@ -132,7 +130,7 @@ namespace FENVITEC.Network
             try
             {
                 byte[] msg = Encoding.Default.GetBytes(data);
-                log.InfoFormat("[{0}] tx = ({1})[{2}]", ((IPEndPoint)clientSocket.RemoteEndPoint).ToString(), msg.Length, Utils.BytesToPrintableString(msg));
+                log.InfoFormat("[{0}] tx = ({1})[{2}]", clientSocket.RemoteEndPoint, msg.Length, Utils.BytesToPrintableString(msg));
                 clientSocket.BeginSend(msg, 0, msg.Length, 0, new AsyncCallback(SendCallback), clientSocket);
             }
             catch (Exception e) { log.Error(e.ToString(), e); }
@@ -146,7 +144,7 @@ namespace FENVITEC.Network
                 Socket lSocket = (Socket)ar.AsyncState;
                 Socket cSocket = lSocket.EndAccept(ar);
 
-                log.InfoFormat("Accepted a connection from {0}", ((IPEndPoint)cSocket.RemoteEndPoint).ToString());
+                log.InfoFormat("Accepted a connection from {0}", cSocket.RemoteEndPoint);
 
                 StateObject state = null;
                 string remoteIP = ((IPEndPoint)cSocket.RemoteEndPoint).Address.ToString();
@@ -188,7 +186,7 @@ namespace FENVITEC.Network
 
                     if (state.Buffer[bytesRead - 1] == '\n')
                     {
-                        log.InfoFormat("[{0}] terminated rx = ({1})[{2}]", ((IPEndPoint)cSocket.RemoteEndPoint).ToString(), state.BufferList.Count, Utils.BytesToPrintableString(state.BufferList.ToArray()));
+                        log.InfoFormat("[{0}] terminated rx = ({1})[{2}]", cSocket.RemoteEndPoint, state.BufferList.Count, Utils.BytesToPrintableString(state.BufferList.ToArray()));
 
                         byte[] tx = state.s3.ProcessMessage(state.BufferList.ToArray());
                         state.BufferList.Clear();
@@ -223,7 +221,7 @@ namespace FENVITEC.Network
             try
             {
                 Socket clientSocket = (Socket)ar.AsyncState;
-                int bytesSent = clientSocket.EndSend(ar);
+                clientSocket.EndSend(ar);
             }
             catch (Exception e) { log.Error(e.ToString(), e); }
         }
