@@ -74,8 +74,8 @@ namespace FENVITEC.Network
             MachineBus machineBus = new MachineBus();
             RemoteIPAddressStr = machineBus.GetMachineIPAddress(machineNo);
             RemotePort = machineBus.GetMachinePort(machineNo);
-            string msgs = machineBus.GetReadConfiguration(machineNo);
-            if (msgs.Length > 0)
+            string readConfiguration = machineBus.GetReadConfiguration(machineNo);
+            if (readConfiguration.Length > 0)
             {
                 try
                 {
@@ -84,7 +84,7 @@ namespace FENVITEC.Network
                     Connect();
                     if (isConnected)
                     {
-                        Write(msgs);
+                        Write(readConfiguration);
                         byte[] rxBuffer = Read('\n');
                         msg = System.Text.Encoding.Default.GetString(rxBuffer);
                         if ("200".Equals(msg.Split('*')[0])) { msg = "Good"; }

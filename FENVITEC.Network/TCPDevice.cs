@@ -91,20 +91,20 @@ namespace FENVITEC.Network
             log.Debug(MethodBase.GetCurrentMethod().Name);
             byte[] rxBuffer = new byte[msgLength];
             int rxCount = 0;
-            int bytesRead = 0;
+            int readCount = 0;
             int received;
             do
             {
                 received = clientSocket.Receive(rxBuffer, rxCount, rxBuffer.Length - rxCount, SocketFlags.None);
                 rxCount = rxCount + received;
-                bytesRead++;
+                readCount++;
             }
             while (received > 0 && rxCount < msgLength);
 
             if (rxCount > 0)
             {
                 Array.Resize(ref rxBuffer, rxCount);
-                log.DebugFormat(string.Format("rx({0}) = ({1})[{2}]", bytesRead, rxCount, Utils.BytesToPrintableString(rxBuffer)));
+                log.DebugFormat(string.Format("rx({0}) = ({1})[{2}]", readCount, rxCount, Utils.BytesToPrintableString(rxBuffer)));
             }
             else
             {
@@ -121,20 +121,20 @@ namespace FENVITEC.Network
             log.Debug(MethodBase.GetCurrentMethod().Name);
             byte[] rxBuffer = new byte[clientSocket.ReceiveBufferSize];
             int rxCount = 0;
-            int bytesRead = 0;
+            int readCount = 0;
             int received;
             do
             {
                 received = clientSocket.Receive(rxBuffer, rxCount, rxBuffer.Length - rxCount, SocketFlags.None);
                 rxCount = rxCount + received;
-                bytesRead++;
+                readCount++;
             }
             while (received > 0 && rxBuffer[rxCount - 1] != lastChar);
 
             if (rxCount > 0)
             {
                 Array.Resize(ref rxBuffer, rxCount);
-                log.DebugFormat(string.Format("rx({0}) = ({1})[{2}]", bytesRead, rxCount, Utils.BytesToPrintableString(rxBuffer)));
+                log.DebugFormat(string.Format("rx({0}) = ({1})[{2}]", readCount, rxCount, Utils.BytesToPrintableString(rxBuffer)));
             }
             else
             {
