@@ -161,7 +161,7 @@ namespace PRIDALIN.KeeperCare.UI.Windows.Service
             ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
             // Loop forever.  This will keep the service going.  Breaks are made when the user
-            // wants to stop ie:  press Hardware, begin or Shut down the server.
+            // wants to stop ie:  stop the service or shut down the server.
             bool continueLoop = true;
             // Only an unexpected exception repeats the loop; a normal stop or a SqlException ends
             // the process.
